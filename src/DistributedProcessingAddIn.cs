@@ -1,5 +1,4 @@
 using System;
-using Bentley.MicroStation.AddIn;
 using Bentley.MicroStation.InteropServices;
 using System.Diagnostics;
 using Bentley.DistributedProcessing;
@@ -210,14 +209,16 @@ namespace Bentley.MicroStation.DistributedProcessingApp
                 }
 
             m_job = Job.GetJob(jobId);
-            // A handler is attached on every call with a non-empty id, so setting the id more than
-            // once adds the same cancel handler again.
+            // The cancel handler is detached before it is attached, so setting the id more than
+            // once leaves it attached once.
+            m_listener.Canceled -= new JobCanceledEventHandler(DistributedProcessingAddIn_JobCanceledEventHandler);
             m_listener.Canceled += new JobCanceledEventHandler(DistributedProcessingAddIn_JobCanceledEventHandler);
 
             // Only the command-line path passes true; a preview id loads the job without claiming
             // a worker or changing any worker status.
             if (setWorker)
                 {
+                m_worker = null;
                 if (null != m_job)
                     {
                     // The worker is matched by this machine's name and this process id, so each
@@ -225,8 +226,7 @@ namespace Bentley.MicroStation.DistributedProcessingApp
                     m_worker = m_job.GetWorker(Environment.MachineName, Process.GetCurrentProcess().Id);
                     }
 
-                // When the job is not found, m_worker keeps whatever value it had before, so an
-                // earlier worker can be marked running again.
+                // When the job is not found, no worker is claimed or marked running.
                 if (null != m_worker)
                     {
                     m_worker.Status = WorkerStatus.Running;
