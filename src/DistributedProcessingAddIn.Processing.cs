@@ -73,9 +73,9 @@ namespace Bentley.MicroStation.DistributedProcessingApp
                     {
                     m_worker.Status = WorkerStatus.Canceled;
                     }
-                if (null != s_abortProcessingFunc)
+                if (null != m_abortProcessingFunc)
                     {
-                    Marshal.GetDelegateForFunctionPointer<AbortProcessingFunc>((IntPtr)s_abortProcessingFunc)();
+                    Marshal.GetDelegateForFunctionPointer<AbortProcessingFunc>((IntPtr)m_abortProcessingFunc)();
                     }
                 }
             }

@@ -24,7 +24,7 @@ namespace Bentley.MicroStation.DistributedProcessingApp
         unsafe static distributedprocessingsettings* s_settings;
 
         public static bool s_sentKeyins = false;
-        System.ValueType s_abortProcessingFunc;
+        System.ValueType m_abortProcessingFunc;
 
         #endregion
 
@@ -144,7 +144,7 @@ namespace Bentley.MicroStation.DistributedProcessingApp
 
         public void SetAbortProcessingFunction(IntPtr function)
             {
-            s_abortProcessingFunc = function;
+            m_abortProcessingFunc = function;
             }
         public void SetPreviewJobId(string jobId)
             {
