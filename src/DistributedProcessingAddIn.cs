@@ -68,7 +68,7 @@ namespace Bentley.MicroStation.DistributedProcessingApp
                 {
                 // Reads the group as a null-terminated signed-byte string at offset 8 of the
                 // native settings block; an empty string there yields null rather than "".
-                return (System.IntPtr.Zero != ((System.IntPtr)s_settings + 8)) && (0 != *((sbyte*)s_settings + 8)) ? new string((sbyte*)((System.IntPtr)s_settings + 8)) : null;
+                return (IntPtr.Zero != (IntPtr)s_settings + 8) && (0 != *((sbyte*)s_settings + 8)) ? new string((sbyte*)s_settings + 8) : null;
                 }
             }
 
