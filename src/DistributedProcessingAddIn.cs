@@ -80,7 +80,7 @@ namespace Bentley.MicroStation.DistributedProcessingApp
         +---------------+---------------+---------------+---------------+---------------+------*/
         DistributedProcessingAddIn(System.IntPtr mdlDescriptor) : base(mdlDescriptor)
             {
-            if (Module1.StartMdlApp())
+            if (NativeModule.StartMdlApp())
                 {
                 // The listener is only created when the MDL app starts; SetJobId uses it without a
                 // null check, so a non-empty job id after a failed start would throw.
@@ -106,7 +106,7 @@ namespace Bentley.MicroStation.DistributedProcessingApp
         +---------------+---------------+---------------+---------------+---------------+------*/
         protected sealed override int Run(string[] commandLine)
             {
-            if (!Module1.StartMdlApp())
+            if (!NativeModule.StartMdlApp())
                 {
                 return -1;
                 }

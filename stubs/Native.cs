@@ -2,7 +2,7 @@
 using System.Runtime.InteropServices;
 using Bentley.DistributedProcessing;
 
-public static class Module1
+public static class NativeModule
 {
     /// The stand-in's native part always starts.
     public static bool StartMdlApp()
